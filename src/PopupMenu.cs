@@ -103,8 +103,8 @@ namespace OpenNETCF.Windows.Forms
 			// its items reach MessagePump.
 			int returnedMenuValue = Native.TrackPopupMenuEx(hMainMenu, Native.TPM_RETURNCMD, pos.X,pos.Y, this.message.Hwnd, IntPtr.Zero);
 			
-			// Items are keyed by the string form of their index, so a dismissed menu (0) only
-			// finds a match if item 0 was built as a normal item.
+			// Items are keyed by the string form of their command id, their index plus one, so a
+			// dismissed menu (0) finds none.
 			PopupMenuItem item = (PopupMenuItem)this.menuList[returnedMenuValue.ToString()];
 			
 			if (item != null)
@@ -256,12 +256,12 @@ namespace OpenNETCF.Windows.Forms
 					}
 					else
 					{
-						Native.AppendMenu(hMenu, Native.MFT_STRING | Native.MF_OWNERDRAW, menuIndex, menuIndex);
+						Native.AppendMenu(hMenu, Native.MFT_STRING | Native.MF_OWNERDRAW, menuIndex + 1, menuIndex);
 					}
 
 					itemsArr.Add(item);
 
-					menuList.Add(menuIndex.ToString(), item);
+					menuList.Add((menuIndex + 1).ToString(), item);
 
                     menuIndex++;
 				}

@@ -28,7 +28,7 @@ namespace OpenNETCF.Windows.Forms
 		internal int		menuWidth;
 		private IntPtr hMainMenu;
 		/// <summary>
-		/// Starts true so the first Show builds the native menu; adding items to the collection
+		/// Starts true so the first Show builds the native menu; every change to the collections
 		/// sets it again.
 		/// </summary>
 		private bool rebuildMenu			= true;
@@ -331,6 +331,7 @@ namespace OpenNETCF.Windows.Forms
 					if (menuBase != null)
 					{
 						menuBase.itemsArr.Add(menuItem);
+						menuBase.rebuildMenu	= true;
 					}
 
 
@@ -359,6 +360,8 @@ namespace OpenNETCF.Windows.Forms
 				}
                 set
 				{
+					value.MenuBase	= parentMenu;
+					if(menuBase != null) menuBase.rebuildMenu	= true;
 					List[index] = value;
 				}
 			}
@@ -404,6 +407,7 @@ namespace OpenNETCF.Windows.Forms
 					if (menuBase != null)
 					{
 						menuBase.itemsArr.Insert(index, item);
+						menuBase.rebuildMenu	= true;
 					}
 
 					item.MenuBase		= menuBase;
@@ -444,9 +448,8 @@ namespace OpenNETCF.Windows.Forms
 				
 				if(menuBase != null)
 				{
-					// Deletes by the item's native position in the main menu before the managed
-					// entry is dropped.
-					menuBase.RemoveMenu(index);
+					// The next Show rebuilds the native menu without the item.
+					menuBase.rebuildMenu	= true;
 				}
 
 				List.RemoveAt(index);

@@ -256,16 +256,17 @@ namespace Tests
 
 			menu.MenuItems.Remove(b);
 			more.MenuItems.RemoveAt(0);
-			int width = Math.Max(Text("More").Width, Text("N").Width) + 20;
-			Bitmap screen = Track(menu, Tap(5, 2 * row + row / 2) + " " + Tap(width + 5, 2 * row + row / 2));
-			Assert.Equal(new[] { "A", "N", "Y" }, clicks);
+			menu.MenuItems[1] = Item("R");
+			Bitmap screen = Track(menu, Tap(5, 2 * row + row / 2) + " " + Tap(Text("More").Width + 25, 2 * row + row / 2));
+			Track(menu, Tap(5, row + row / 2));
+			Assert.Equal(new[] { "A", "N", "Y", "R" }, clicks);
 			Assert.Equal(3 * row, screen.Height);
 			Assert.False(menu.MenuItems.Contains(b));
 			Assert.Equal(2, menu.MenuItems.IndexOf(more));
 
 			menu.MenuItems.Clear();
 			Track(menu, Tap(5, row / 2));
-			Assert.Equal(3, clicks.Count);
+			Assert.Equal(4, clicks.Count);
 		}
 	}
 }

@@ -87,7 +87,9 @@ namespace OpenNETCF.Windows.Forms
 			Rectangle rectangle = rect;
 			rectangle.Width -= 1;
 			rectangle.Inflate(-1, 0);
-			graphics.DrawRectangle(new Pen(SystemColors.Highlight), rectangle);
+			Pen pen = new Pen(SystemColors.Highlight);
+			graphics.DrawRectangle(pen, rectangle);
+			pen.Dispose();
 		}
 		
 		public DrawItemState State

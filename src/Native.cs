@@ -87,6 +87,9 @@ namespace OpenNETCF.Windows.Forms
 		
 		[DllImport("coredll", SetLastError=true)]
 		public static extern IntPtr DeleteObject(IntPtr hObject);
+
+		[DllImport("coredll", SetLastError=true)]
+		public static extern int DeleteDC(IntPtr hDC);
 		
 		// Helper functions for native win32 api
 		[DllImport("coredll.dll", SetLastError=true)]
@@ -106,6 +109,12 @@ namespace OpenNETCF.Windows.Forms
             
         [DllImport("coredll.dll")]
 		internal static extern IntPtr CreatePopupMenu();
+
+		/// <summary>
+		/// Destroys the menu with all its entries and submenus.
+		/// </summary>
+		[DllImport("coredll.dll")]
+		internal static extern int DestroyMenu(IntPtr hMenu);
 		
 		[DllImport("coredll.dll")]
 		internal static extern int InsertMenu(IntPtr hMenu, 

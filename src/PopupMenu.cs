@@ -82,7 +82,7 @@ namespace OpenNETCF.Windows.Forms
 			if(rebuildMenu)
 			{
 				// Clear whole menu structure if it already exist
-				if((int)hMainMenu > 0)Native.DeleteMenu(hMainMenu, 0, 0x400);
+				if((int)hMainMenu > 0)Native.DestroyMenu(hMainMenu);
 				
 				hMainMenu = Native.CreatePopupMenu();
 
@@ -171,7 +171,7 @@ namespace OpenNETCF.Windows.Forms
 			PopupMenuItem item	= this.itemList[index];
 			try
 			{
-				Native.DeleteMenu(hMainMenu, item.nativeIndex, 0x400);
+				Native.DeleteMenu(hMainMenu, index, 0x400);
 			}
 			catch
 			{
@@ -192,7 +192,8 @@ namespace OpenNETCF.Windows.Forms
 
 			// Get handle to device context
 			IntPtr displayDC		= Native.CreateCompatibleDC(IntPtr.Zero);
-			IntPtr oldFont			= Native.SelectObject(displayDC, font.ToHfont());
+			IntPtr hFont			= font.ToHfont();
+			IntPtr oldFont			= Native.SelectObject(displayDC, hFont);
 
 			// Define resolution to 100px
 			int extent				= 100;
@@ -204,9 +205,10 @@ namespace OpenNETCF.Windows.Forms
 
 			// Select old font
 			Native.SelectObject(displayDC, oldFont);
+			Native.DeleteObject(hFont);
 
 			// Delete used DC
-			Native.DeleteObject(displayDC);
+			Native.DeleteDC(displayDC);
 
 			// Return calculated size
 			return new SizeF(sizeInfo.width, sizeInfo.height);
@@ -220,7 +222,7 @@ namespace OpenNETCF.Windows.Forms
 		#region BuildMenu(IntPtr hMenu, PopupMenuItemCollection itemList)
 		/// <summary>
 		/// Walks the items depth first and appends each one with its running index as item data,
-		/// which is also its position in itemsArr.
+		/// which is also its position in itemsArr; each item and its collection are tied to this menu.
 		/// </summary>
 		private void BuildMenu(IntPtr hMenu, PopupMenuItemCollection itemList)
 		{            
@@ -229,6 +231,8 @@ namespace OpenNETCF.Windows.Forms
             {
 				PopupMenuItem item = itemList[i];				
                 item.nativeIndex = menuIndex;
+				item.menuBase = this;
+				item.MenuItems.menuBase = this;
 
 				// If this item is a parent menu then create
 				// popup menu and add handle it. Otherwise create
@@ -250,8 +254,7 @@ namespace OpenNETCF.Windows.Forms
 				{
 					if(item.Text == "-")
 					{
-						// Separators do not advance menuIndex, so the next item reuses the same
-						// index in the item data.
+						// Separators share one command id but take their own index, like any item.
 						Native.AppendMenu(hMenu, Native.MF_SEPARATOR | Native.MF_OWNERDRAW, SEPARATOR_ID, menuIndex);
 					}
 					else
@@ -336,7 +339,7 @@ namespace OpenNETCF.Windows.Forms
 
 
 					item.MenuBase		= menuBase;
-					item.Font			= menuBase.font;
+					if (menuBase != null) item.Font	= menuBase.font;
 
 					return List.Add(item);
 				}
@@ -411,7 +414,7 @@ namespace OpenNETCF.Windows.Forms
 					}
 
 					item.MenuBase		= menuBase;
-					item.Font			= menuBase.font;
+					if (menuBase != null) item.Font	= menuBase.font;
 
 					List.Insert(index, item);
 				}
@@ -537,6 +540,7 @@ namespace OpenNETCF.Windows.Forms
 					// Re-allocate all resources only if something is changed
 					if (hdc != dis.hDC)
 					{
+						if (graphics != null) graphics.Dispose();
 						graphics	= Graphics.FromHdc(dis.hDC);
 						hdc			= dis.hDC;
 					}

@@ -238,8 +238,9 @@ namespace OpenNETCF.Windows.Forms
 				}
 
 				e.Graphics.DrawString(item.Text, item.Font, brush, drawRectangle);
-				brush.Dispose();
 			}
+			brush.Dispose();
+			imgAttr.Dispose();
 		}
 		#endregion
 		
@@ -278,8 +279,7 @@ namespace OpenNETCF.Windows.Forms
 				return Parent as PopupMenu;
 			}
 			
-			GetBaseMenu(Parent as PopupMenuItem);
-			return null;
+			return GetBaseMenu(Parent as PopupMenuItem);
 		}
 		#endregion
 		
@@ -292,7 +292,8 @@ namespace OpenNETCF.Windows.Forms
 
 			// Get handle to device context
 			IntPtr displayDC		= Native.CreateCompatibleDC(IntPtr.Zero);
-			IntPtr oldFont			= Native.SelectObject(displayDC, font.ToHfont());
+			IntPtr hFont			= font.ToHfont();
+			IntPtr oldFont			= Native.SelectObject(displayDC, hFont);
 
 			// Define resolution to 100px
 			int extent				= 100;
@@ -304,9 +305,10 @@ namespace OpenNETCF.Windows.Forms
 
 			// Select old font
 			Native.SelectObject(displayDC, oldFont);
+			Native.DeleteObject(hFont);
 
 			// Delete used DC
-			Native.DeleteObject(displayDC);
+			Native.DeleteDC(displayDC);
 
 			// Return calculated size
 			return new SizeF(sizeInfo.width, sizeInfo.height);

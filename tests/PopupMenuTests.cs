@@ -113,9 +113,9 @@ namespace Tests
 		public void SubmenuOpensBesideItsItemAndItsItemClicks()
 		{
 			PopupMenuItem more = Item("More");
-			PopupMenu menu = Menu(Item("A"), more);
-			more.MenuItems.Add(Item("X"));
+			more.MenuItems.Add((object)Item("X"));
 			more.MenuItems.Add(Item("Y"));
+			PopupMenu menu = Menu(Item("A"), more);
 			int width = Math.Max(Text("A").Width, Text("More").Width) + 20;
 
 			Bitmap screen = Track(menu, Tap(5, row + row / 2) + " " + Tap(width + 5, 2 * row + row / 2));
@@ -267,6 +267,17 @@ namespace Tests
 			menu.MenuItems.Clear();
 			Track(menu, Tap(5, row / 2));
 			Assert.Equal(4, clicks.Count);
+
+			PopupMenuItem outer = Item("Outer"), inner = Item("Inner");
+			menu.MenuItems.Add(outer);
+			outer.MenuItems.Add(inner);
+			inner.MenuItems.Add(Item("P"));
+			Track(menu, "");
+			inner.MenuItems.Add(Item("Q"));
+			int outerWidth = Math.Max(Text("More").Width, Text("Outer").Width) + 20;
+			int innerWidth = Math.Max(outerWidth - 20, Text("Inner").Width) + 20;
+			Track(menu, Tap(5, row / 2) + " " + Tap(outerWidth + 5, row / 2) + " " + Tap(outerWidth + innerWidth + 5, row + row / 2));
+			Assert.Equal("Q", clicks[4]);
 		}
 	}
 }

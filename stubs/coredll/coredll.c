@@ -89,6 +89,14 @@ static void destroy_menu(MENU *menu)
 	menu->count = 0;
 }
 
+int DestroyMenu(void *hMenu)
+{
+	MENU *menu = menu_of(hMenu);
+	if (!menu) return 0;
+	destroy_menu(menu);
+	return 1;
+}
+
 /* Only by position, as src/ calls it. */
 int DeleteMenu(void *hMenu, int position, int flags)
 {
@@ -141,13 +149,19 @@ void *SelectObject(void *hdc, void *object)
 	return old;
 }
 
+/* A font handle is the GDI+ font of its Font (Font.ToHfont under Mono), which that Font frees. */
 void *DeleteObject(void *object)
 {
-	MEMORYDC *dc = object;
+	return (void *)1;
+}
+
+int DeleteDC(void *hdc)
+{
+	MEMORYDC *dc = hdc;
 	GdipDeleteGraphics(dc->graphics);
 	GdipDisposeImage(dc->bitmap);
 	free(dc);
-	return (void *)1;
+	return 1;
 }
 
 static float text_width(MEMORYDC *dc, const uint16_t *text, int length, float *height)

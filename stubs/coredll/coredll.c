@@ -97,19 +97,6 @@ int DestroyMenu(void *hMenu)
 	return 1;
 }
 
-/* Only by position, as src/ calls it. */
-int DeleteMenu(void *hMenu, int position, int flags)
-{
-	MENU *menu = menu_of(hMenu);
-	if (!menu || position < 0 || position >= menu->count) return 0;
-	ENTRY entry = menu->entries[position];
-	MENU *child = (entry.flags & MF_POPUP) ? menu_of((void *)(intptr_t)entry.id) : NULL;
-	if (child) destroy_menu(child);
-	memmove(&menu->entries[position], &menu->entries[position + 1], (menu->count - position - 1) * sizeof(ENTRY));
-	menu->count--;
-	return 1;
-}
-
 /* ---- text: a memory DC is a 1x1 bitmap's graphics with the font selected into it ---- */
 typedef struct { void *bitmap, *graphics, *font; } MEMORYDC;
 

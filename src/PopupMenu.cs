@@ -40,7 +40,7 @@ namespace OpenNETCF.Windows.Forms
 		private Hashtable menuList;
 		#endregion
 		
-		#region constructor and desctuctor
+		#region constructor and destructor
 
 		#region Constructor
 		#region PopupMenu()
@@ -289,7 +289,7 @@ namespace OpenNETCF.Windows.Forms
 			private Menu		parentMenu;
 			#endregion
 
-			#region constructor and desctuctor
+			#region constructor and destructor
 
 			#region Constructor
 			#region PopupMenuItemCollection()

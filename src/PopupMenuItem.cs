@@ -15,8 +15,8 @@ namespace OpenNETCF.Windows.Forms
 		protected const int DPISETTING	= 96;
 		
 		private EventHandler			clickHandler;
-		private DrawItemEventHandler	drawItemHadler;
-        private MeasureItemEventHandler measureItemHadler;
+		private DrawItemEventHandler	drawItemHandler;
+        private MeasureItemEventHandler measureItemHandler;
 		
         public event System.EventHandler Click
         {
@@ -37,12 +37,12 @@ namespace OpenNETCF.Windows.Forms
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			add
 			{
-				drawItemHadler += value;
+				drawItemHandler += value;
 			}
             [MethodImpl(MethodImplOptions.Synchronized)]
 			remove
 			{
-				drawItemHadler -= value;
+				drawItemHandler -= value;
 			}
 		}
 
@@ -51,12 +51,12 @@ namespace OpenNETCF.Windows.Forms
             [MethodImpl(MethodImplOptions.Synchronized)]
 			add
 			{
-				measureItemHadler += value;
+				measureItemHandler += value;
 			}
             [MethodImpl(MethodImplOptions.Synchronized)]
 			remove
 			{
-				measureItemHadler -= value;
+				measureItemHandler -= value;
 			}
         }
 
@@ -104,7 +104,7 @@ namespace OpenNETCF.Windows.Forms
 		}
 		#endregion
 		
-		#region constructor and desctuctor
+		#region constructor and destructor
 
 		#region Constructor
 		#region PopupMenuItem()
@@ -130,7 +130,7 @@ namespace OpenNETCF.Windows.Forms
 		
 		#endregion
 		#region private
-		#region MesureItemInternal(MeasureItemEventArgs e)
+		#region MeasureItemInternal(MeasureItemEventArgs e)
 		/// <summary>
 		/// The widest text seen so far is stored on the menu, so every item measured later is at
 		/// least that wide plus 20 pixels and the image width.
@@ -209,7 +209,7 @@ namespace OpenNETCF.Windows.Forms
 			{
 				// Get value of current dpi setting. Default for Windows is 96
 				// Windows CE may support different dpi settings then Windows and this should be
-				// the easyest way to define dpi value.
+				// the easiest way to define dpi value.
 				int dpiValue				= (int)(e.Graphics.DpiX / DPISETTING);
 
 				// Define rectangle for menu item inside horizontal rule.
@@ -353,9 +353,9 @@ namespace OpenNETCF.Windows.Forms
 			// If owner draw then raise DrawItem, otherwise call DrawItemInternal
 			if(ownerDraw)
 			{
-				if(drawItemHadler != null)
+				if(drawItemHandler != null)
 				{
-					drawItemHadler(this, e);
+					drawItemHandler(this, e);
 				}
 			}
 			else
@@ -372,9 +372,9 @@ namespace OpenNETCF.Windows.Forms
 		{
 			// Check is anyone attached to measure item event. If not then call MeasureItemInternal
 			// manually.
-			if(measureItemHadler != null)
+			if(measureItemHandler != null)
 			{
-				measureItemHadler(this, e);
+				measureItemHandler(this, e);
 			}
 			else
 			{

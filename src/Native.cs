@@ -35,9 +35,6 @@ namespace OpenNETCF.Windows.Forms
 		internal const int WM_DRAWITEM      = 0x002B;
 		internal const int WM_MEASUREITEM   = 0x002C;
 
-		/// <summary>
-		/// MF_BYPOSITION (0x400) is the flag that the DeleteMenu calls pass as a literal.
-		/// </summary>
 		internal const int MF_BYCOMMAND     = 0x00000;
 		internal const int MF_BYPOSITION    = 0x00400;
             

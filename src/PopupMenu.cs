@@ -171,7 +171,7 @@ namespace OpenNETCF.Windows.Forms
 			PopupMenuItem item	= this.itemList[index];
 			try
 			{
-				Native.DeleteMenu(hMainMenu, index, 0x400);
+				Native.DeleteMenu(hMainMenu, index, Native.MF_BYPOSITION);
 			}
 			catch
 			{

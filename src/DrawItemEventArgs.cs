@@ -65,15 +65,13 @@ namespace OpenNETCF.Windows.Forms
 			{
 				brush	= new SolidBrush(this.backColor);
 			}
-			Rectangle bounds	= new Rectangle(rect.X,rect.Y,rect.Width,rect.Height);
-			graphics.FillRectangle(brush,bounds);
+			graphics.FillRectangle(brush,rect);
 			brush.Dispose();
 		}
 
 		public virtual void DrawBackground(Color color)
 		{
 			Brush brush	= new SolidBrush(color);
-			Rectangle bounds	= new Rectangle(rect.X,rect.Y,rect.Width,rect.Height);
 			graphics.FillRectangle(brush,rect);
 			brush.Dispose();
 		}

@@ -522,8 +522,7 @@ namespace OpenNETCF.Windows.Forms
 					MeasureItemEventArgs args = new MeasureItemEventArgs(graphics, mis.itemData, itemHeight);
 					// Each item starts at 50 pixels wide before its own measure code runs.
 					args.ItemWidth = 50;
-					PopupMenuItem item = null;
-					item									= (PopupMenuItem)popupMenu.itemsArr[mis.itemData];
+					PopupMenuItem item = (PopupMenuItem)popupMenu.itemsArr[mis.itemData];
 					item.WmMeasureItem(args);
 
 					mis.itemHeight	= args.ItemHeight;
@@ -546,8 +545,7 @@ namespace OpenNETCF.Windows.Forms
 					}
 
 					
-					PopupMenuItem item = null;
-					item									= (PopupMenuItem)popupMenu.itemsArr[dis.itemData];
+					PopupMenuItem item = (PopupMenuItem)popupMenu.itemsArr[dis.itemData];
 					
 					// Select correct draw state to value
 					DrawItemState state	= DrawItemState.None;

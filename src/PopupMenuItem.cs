@@ -137,16 +137,15 @@ namespace OpenNETCF.Windows.Forms
 		/// </summary>
 		private void MeasureItemInternal(MeasureItemEventArgs e)
 		{
-			PopupMenuItem item		= this;
 			System.Drawing.SizeF size;
 
 			// Find out initial height of menu
-			if(item.Text == "-")
+			if(Text == "-")
 			{
 			}
 			else
 			{
-				size				= MeasureString(item.Text, item.Font);
+				size				= MeasureString(Text, Font);
                 menuBase.menuWidth = Math.Max((int)size.Width, menuBase.menuWidth);
 				// Six pixels are added for padding; for example, text 13 pixels high gives an item
 				// 19 pixels high.
@@ -154,7 +153,7 @@ namespace OpenNETCF.Windows.Forms
 			    e.ItemWidth = menuBase.menuWidth + 20;
 				if(menuBase.ImageList != null)
 				{
-					if (item.ImageIndex > -1  && menuBase.ImageList.Images[item.ImageIndex] != null)
+					if (ImageIndex > -1  && menuBase.ImageList.Images[ImageIndex] != null)
 					{
 						e.ItemWidth += menuBase.ImageList.ImageSize.Width;
 					}
@@ -171,7 +170,6 @@ namespace OpenNETCF.Windows.Forms
 		{
 			ImageAttributes imgAttr = new ImageAttributes(); 
 			Brush brush				= null;
-			PopupMenuItem item		= this;
 			bool isHr				= false;
 
 			// If item text are '-' then notice to use it so and we are using
@@ -199,7 +197,7 @@ namespace OpenNETCF.Windows.Forms
 					e.DrawBackground(e.BackColor);                    
 				}
 
-				brush				= new SolidBrush(item.ForeColor);
+				brush				= new SolidBrush(ForeColor);
 			}
 			if(isHr)
 			{
@@ -217,11 +215,10 @@ namespace OpenNETCF.Windows.Forms
 
 				if(menuBase.ImageList != null)
 				{
-					if (item.ImageIndex > -1  && menuBase.ImageList.Images[item.ImageIndex] != null)
+					if (ImageIndex > -1  && menuBase.ImageList.Images[ImageIndex] != null)
 					{
-						System.Drawing.Image img			= menuBase.ImageList.Images[item.ImageIndex];
-                        System.Drawing.Bitmap bitmap = img as System.Drawing.Bitmap;
-						Color clr							= GetBackColor(bitmap);
+						System.Drawing.Image img			= menuBase.ImageList.Images[ImageIndex];
+						Color clr							= GetBackColor(img as System.Drawing.Bitmap);
 						// The top-left pixel of the image is used as its transparent colour.
 						imgAttr.SetColorKey(clr, clr);
 				
@@ -237,7 +234,7 @@ namespace OpenNETCF.Windows.Forms
 					}
 				}
 
-				e.Graphics.DrawString(item.Text, item.Font, brush, drawRectangle);
+				e.Graphics.DrawString(Text, Font, brush, drawRectangle);
 			}
 			brush.Dispose();
 			imgAttr.Dispose();

@@ -359,7 +359,7 @@ namespace OpenNETCF.Windows.Forms
 			{
 				get
 				{
-					return ((PopupMenuItem)(List[index]));
+					return (PopupMenuItem)List[index];
 				}
                 set
 				{

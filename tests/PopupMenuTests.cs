@@ -10,7 +10,7 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// One test a job of the library: the user's taps go to the device stand-in in COREDLL_TAPS, and
+	/// One test for each thing the library does: the user's taps go to the device stand-in in COREDLL_TAPS, and
 	/// what is drawn is read from the screen it writes to COREDLL_SCREEN.
 	/// </summary>
 	public class PopupMenuTests
